@@ -26,7 +26,7 @@ namespace ТаблоКонфигуратор.Tests {
         for (int i = 0; i < 40 && pty.Read(buf, 50) == 0; i++) { }
         if (reply != "") {
           List<byte> r = Convert.FromHexString(reply).ToList();
-          r.Add((byte)(Board.Crc(r.ToArray(), r.Count) ^ (goodCrc ? 0 : 1)));
+          r.Add((byte)(Board.Crc(r.ToArray()) ^ (goodCrc ? 0 : 1)));
           pty.Write(r.ToArray());
         }
       });

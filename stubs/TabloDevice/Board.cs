@@ -70,7 +70,7 @@ namespace TabloDevice {
     /// Ответ на пакет или null, когда отвечать не нужно
     /// </summary>
     byte[] Answer(byte[] pkt) {
-      if (pkt.Length < 3 || pkt[0] != START_BYTE || Crc(pkt, pkt.Length) != 0) {
+      if (pkt.Length < 3 || pkt[0] != START_BYTE || Crc(pkt) != 0) {
         return null;
       }
       byte cmd = pkt[1];
@@ -126,17 +126,18 @@ namespace TabloDevice {
         default:
           return null;
       }
-      reply.Add(Crc(reply.ToArray(), reply.Count));
-      log.WriteLine("0x{0:X2}: {1} -> {2}", cmd, BitConverter.ToString(pkt), BitConverter.ToString(reply.ToArray()));
-      return reply.ToArray();
+      reply.Add(Crc(reply.ToArray()));
+      byte[] answer = reply.ToArray();
+      log.WriteLine("0x{0:X2}: {1} -> {2}", cmd, BitConverter.ToString(pkt), BitConverter.ToString(answer));
+      return answer;
     }
     /// <summary>
     /// CRC-8 протокола (отражённый, полином 0x8C, начальное значение 0); для целого пакета равен 0
     /// </summary>
-    public static byte Crc(byte[] block, int len) {
+    public static byte Crc(byte[] block) {
       byte crc = 0;
-      for (int j = 0; j < len; j++) {
-        crc ^= block[j];
+      foreach (byte b in block) {
+        crc ^= b;
         for (int i = 0; i < 8; i++) {
           crc = (byte)((crc & 1) != 0 ? (crc >> 1) ^ 0x8C : crc >> 1);
         }
