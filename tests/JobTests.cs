@@ -67,6 +67,8 @@ namespace ТаблоКонфигуратор.Tests {
       TarData td = (TarData)new Serializer().Read(new StringReader(output), typeof(TarData));
       Assert.Equal(5, td.Адрес);
       Assert.Equal(new[] { (10, 100f), (20, 250f) }, Array.ConvertAll(td.ТарТаблица, z => ((int)z.N, z.V)));
+      output = Run(board, "read", "6").output;
+      Assert.Empty(((TarData)new Serializer().Read(new StringReader(output), typeof(TarData))).ТарТаблица);
     }
 
     [Fact]

@@ -48,6 +48,27 @@ namespace ТаблоКонфигуратор.Tests {
       Assert.Equal(new List<(ushort, ushort)> { (5, 7) }, board.Tables[4]);
     }
 
+    [Fact]
+    public void WriteStopsWhenOldTableIsNotRemoved() {
+      using PseudoTerminal pty = new PseudoTerminal();
+      Task answer = Task.Run(() => {
+        byte[] buf = new byte[64];
+        // Табло отклоняет удаление старой таблицы и принимает любую точку.
+        foreach (byte[] r in new[] { new byte[] { 0x24, 0x0C, 1 }, new byte[] { 0x24, 0x0D, 0 } }) {
+          int n = 0;
+          for (int i = 0; i < 10 && (n = pty.Read(buf, 50)) == 0; i++) { }
+          if (n > 0) {
+            pty.Write(r.Append(Board.Crc(r)).ToArray());
+          }
+        }
+      });
+      using SerialPort port = new SerialPort(pty.Path);
+      using Tablo tablo = new Tablo(port);
+      port.Open();
+      Assert.Equal(OperationResult.Error, tablo.WriteTarTable(4, new TarTable { new Tarpoint(10, 1) }));
+      answer.Wait();
+    }
+
     [Theory]
     [InlineData(",", ".")]
     [InlineData(".", ",")]
@@ -75,9 +96,9 @@ namespace ТаблоКонфигуратор.Tests {
     }
 
     [Theory]
-    [InlineData("Адрес: 1\nТарТаблица: \n")]
+    [InlineData("Адрес: 1\n")]
     [InlineData("Адрес: 1\nЦвет: красный\nТарТаблица: \n12:00 - 10 - 1л\n")]
-    public void SerializerRefusesFileWithoutPointsOrWithUnknownProperty(string text) {
+    public void SerializerRefusesFileWithoutTableOrWithUnknownProperty(string text) {
       Exception ex = Assert.Throws<Exception>(() => new Serializer().Read(new StringReader(text), typeof(TarData)));
       Assert.Equal("fmtErr", ex.Message);
     }

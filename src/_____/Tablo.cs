@@ -118,9 +118,13 @@ namespace Табло {
       OperationResult or;
 
       List<byte> data = new List<byte>();
-      // The old table is cleared first, so the points below replace it instead of being appended.
+      // The old table is cleared first, so the points below replace it instead of being appended;
+      // if the device rejects that, nothing is written.
       Write(CommandId.RemoveTarTable, new byte[1] { adr });
       or = CheckStatus();
+      if (or != OperationResult.Ok) {
+        return or;
+      }
       foreach (var pt in tarTable) {
         data.Clear();
         data.Add(adr);

@@ -115,7 +115,8 @@ namespace ТаблоКонфигуратор {
             }
           }
         }
-        if (arrloItems.Count > 0) {
+        // An array header with no element lines gives an empty array, as Write saves an empty table.
+        if (prop.PropertyType.IsArray) {
           // A typed array is needed, because an object[] cannot be assigned to an array property
           // of another element type.
           object[] arr1 = (object[])Array.CreateInstance(prop.PropertyType.GetElementType(), arrloItems.Count);
