@@ -21,7 +21,7 @@ namespace ТаблоКонфигуратор.Tests {
     [InlineData("240E32", true, "Неверный ответ")]
     public void TabloRejectsBadReplies(string reply, bool goodCrc, string message) {
       using PseudoTerminal pty = new PseudoTerminal();
-      Task answer = Task.Run(() => {
+      Task answer = Task.Factory.StartNew(() => {
         byte[] buf = new byte[64];
         for (int i = 0; i < 40 && pty.Read(buf, 50) == 0; i++) { }
         if (reply != "") {
@@ -29,7 +29,7 @@ namespace ТаблоКонфигуратор.Tests {
           r.Add((byte)(Board.Crc(r.ToArray()) ^ (goodCrc ? 0 : 1)));
           pty.Write(r.ToArray());
         }
-      });
+      }, TaskCreationOptions.LongRunning);
       using SerialPort port = new SerialPort(pty.Path);
       using Tablo tablo = new Tablo(port);
       port.Open();
@@ -51,7 +51,7 @@ namespace ТаблоКонфигуратор.Tests {
     [Fact]
     public void WriteStopsWhenOldTableIsNotRemoved() {
       using PseudoTerminal pty = new PseudoTerminal();
-      Task answer = Task.Run(() => {
+      Task answer = Task.Factory.StartNew(() => {
         byte[] buf = new byte[64];
         // Табло отклоняет удаление старой таблицы и принимает любую точку.
         foreach (byte[] r in new[] { new byte[] { 0x24, 0x0C, 1 }, new byte[] { 0x24, 0x0D, 0 } }) {
@@ -61,7 +61,7 @@ namespace ТаблоКонфигуратор.Tests {
             pty.Write(r.Append(Board.Crc(r)).ToArray());
           }
         }
-      });
+      }, TaskCreationOptions.LongRunning);
       using SerialPort port = new SerialPort(pty.Path);
       using Tablo tablo = new Tablo(port);
       port.Open();
