@@ -75,22 +75,20 @@ namespace ТаблоКонфигуратор {
       PropertyInfo prop = null;
       try {
         String[] lines = tr.ReadToEnd().Split(Environment.NewLine.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-        List<object> arrloItems = new List<object>();
+        List<object> arrayItems = new List<object>();
         
         for (int i = 0; i < lines.Length; i++) {
           String line = lines[i];
           // Element lines are not taken as headers, because "HH:mm" has a colon but no space after
           // it.
           if (line.Contains(postfix)) {
-            if (arrloItems.Count > 0) {
-              prop.SetValue(ro, Convert.ChangeType(arrloItems.ToArray(), prop.PropertyType), null);
+            if (arrayItems.Count > 0) {
+              prop.SetValue(ro, Convert.ChangeType(arrayItems.ToArray(), prop.PropertyType), null);
             }
             String[] LineParts = line.Split(new String[] { postfix }, StringSplitOptions.None);
             prop = t.GetProperty(LineParts[0]);
             if (!prop.PropertyType.IsArray) {
-              object obVal = null;
-              obVal = (object)Convert.ChangeType(LineParts[1], prop.PropertyType);
-              prop.SetValue(ro, obVal, null);
+              prop.SetValue(ro, Convert.ChangeType(LineParts[1], prop.PropertyType), null);
             }
           } else {
             if (prop.PropertyType.IsArray) {
@@ -103,15 +101,15 @@ namespace ТаблоКонфигуратор {
                 line = line.Remove(i1, 1);
                 line = line.Insert(i1, NumberFormatInfo.CurrentInfo.NumberDecimalSeparator);
               }
-              String[] childProps = line.Split(new String[] { arrSep }, StringSplitOptions.None);
+              String[] childValues = line.Split(new String[] { arrSep }, StringSplitOptions.None);
               object childOb = prop.PropertyType.GetElementType().GetConstructor(Type.EmptyTypes).Invoke(null);
               PropertyInfo[] cProps = childOb.GetType().GetProperties();
               // Extra parts are ignored; missing ones keep the constructor's values.
-              int c = childProps.Length > cProps.Length ? cProps.Length : childProps.Length;
+              int c = childValues.Length > cProps.Length ? cProps.Length : childValues.Length;
               for (int j = 0; j < c; j++) {
-                cProps[j].SetValue(childOb, Convert.ChangeType(childProps[j], cProps[j].PropertyType), null);
+                cProps[j].SetValue(childOb, Convert.ChangeType(childValues[j], cProps[j].PropertyType), null);
               }
-              arrloItems.Add(childOb);
+              arrayItems.Add(childOb);
             }
           }
         }
@@ -119,9 +117,9 @@ namespace ТаблоКонфигуратор {
         if (prop.PropertyType.IsArray) {
           // A typed array is needed, because an object[] cannot be assigned to an array property
           // of another element type.
-          object[] arr1 = (object[])Array.CreateInstance(prop.PropertyType.GetElementType(), arrloItems.Count);
-          arrloItems.CopyTo(arr1);
-          prop.SetValue(ro, arr1, null);
+          object[] typedArray = (object[])Array.CreateInstance(prop.PropertyType.GetElementType(), arrayItems.Count);
+          arrayItems.CopyTo(typedArray);
+          prop.SetValue(ro, typedArray, null);
         } else {
           throw new Exception("fmtErr");
         }
