@@ -102,7 +102,7 @@ namespace Табло {
         } else {
           //n[2],V[2]
           for (int i = 0; i < data.Length - 1; i += 4) {
-            tt.Add(new Tarpoint((ushort)(data[i + 1] | data[1 + i + 1] << 8), (ushort)(data[2 + i + 1] | data[3 + i + 1] << 8)));
+            tt.Add(new Tarpoint((ushort)(data[i + 1] | data[i + 2] << 8), (ushort)(data[i + 3] | data[i + 4] << 8)));
           }
         }
       }
@@ -250,12 +250,11 @@ namespace Табло {
     /// <param name="buff">полученные данные</param>
     /// <returns>Длина полученного пакета -2 (без заголовка и crc)</returns>
     private int ReadAll(out byte[] buff) {
-      int rv = -1;
       buff = new byte[] { };
       byte[] tmpBuff = new byte[] { };
 
       // No length field is parsed. After the wait, whatever is buffered is taken as one reply.
-      System.Threading.Thread.Sleep(readTimeOut);
+      Thread.Sleep(readTimeOut);
       if (port.BytesToRead > 0) {
         tmpBuff = new byte[port.BytesToRead];
         port.Read(tmpBuff, 0, tmpBuff.Length);
@@ -281,9 +280,8 @@ namespace Табло {
         buff = new byte[tmpBuff.Length - 2];
         Array.Copy(tmpBuff, 1, buff, 0, tmpBuff.Length - 2);
       }
-      rv = buff.Length;
 
-      return rv;
+      return buff.Length;
     }
     /// <summary>
     /// Вычищает входной порт
