@@ -40,11 +40,11 @@ namespace ТаблоКонфигуратор.Tests {
 
     [Fact]
     public void WriteStopsAtFirstRejectedPointAndNextWriteReplacesTable() {
-      using Board board = JobTests.StartBoard();
-      var (code, output) = JobTests.Run(board, "write", JobTests.TarFile(4, "10 - 1", "20 - 2", "15 - 3", "30 - 4"));
+      using Board board = CommandTests.StartBoard();
+      var (code, output) = CommandTests.Run(board, "write", CommandTests.TarFile(4, "10 - 1", "20 - 2", "15 - 3", "30 - 4"));
       Assert.Equal((1, "Error\n"), (code, output));
       Assert.Equal(new List<(ushort, ushort)> { (10, 1), (20, 2) }, board.Tables[4]);
-      Assert.Equal(0, JobTests.Run(board, "write", JobTests.TarFile(4, "5 - 7")).code);
+      Assert.Equal(0, CommandTests.Run(board, "write", CommandTests.TarFile(4, "5 - 7")).code);
       Assert.Equal(new List<(ushort, ushort)> { (5, 7) }, board.Tables[4]);
     }
 

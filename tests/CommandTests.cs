@@ -14,7 +14,7 @@ namespace ТаблоКонфигуратор.Tests {
   /// <summary>
   /// По одному тесту на каждую команду программы против заглушки табло
   /// </summary>
-  public class JobTests {
+  public class CommandTests {
     /// <summary>
     /// Запускает заглушку табло с таблицами по адресам
     /// </summary>
@@ -114,5 +114,5 @@ namespace ТаблоКонфигуратор.Tests {
       SpinWait.SpinUntil(() => board.ProgMode, 2000);
       Assert.True(board.ProgMode);
     }
-  }//class JobTests
+  }//class CommandTests
 }//namespace ТаблоКонфигуратор.Tests
