@@ -20,16 +20,9 @@ namespace ТаблоКонфигуратор.Tests {
     [InlineData("241232", false, "Ошибка CRC")]
     [InlineData("240E32", true, "Неверный ответ")]
     public void TabloRejectsBadReplies(string reply, bool goodCrc, string message) {
+      byte[] r = Convert.FromHexString(reply);
       using PseudoTerminal pty = new PseudoTerminal();
-      Task answer = Task.Factory.StartNew(() => {
-        byte[] buf = new byte[64];
-        for (int i = 0; i < 40 && pty.Read(buf, 50) == 0; i++) { }
-        if (reply != "") {
-          List<byte> r = Convert.FromHexString(reply).ToList();
-          r.Add((byte)(Board.Crc(r.ToArray()) ^ (goodCrc ? 0 : 1)));
-          pty.Write(r.ToArray());
-        }
-      }, TaskCreationOptions.LongRunning);
+      Task answer = AnswerFirstPacket(pty, reply == "" ? r : r.Append((byte)(Board.Crc(r) ^ (goodCrc ? 0 : 1))).ToArray());
       using SerialPort port = new SerialPort(pty.Path);
       using Tablo tablo = new Tablo(port);
       port.Open();
@@ -51,22 +44,28 @@ namespace ТаблоКонфигуратор.Tests {
     [Fact]
     public void WriteStopsWhenOldTableIsNotRemoved() {
       using PseudoTerminal pty = new PseudoTerminal();
-      Task answer = Task.Factory.StartNew(() => {
-        byte[] buf = new byte[64];
-        // Табло отклоняет удаление старой таблицы и принимает любую точку.
-        foreach (byte[] r in new[] { new byte[] { 0x24, 0x0C, 1 }, new byte[] { 0x24, 0x0D, 0 } }) {
-          int n = 0;
-          for (int i = 0; i < 10 && (n = pty.Read(buf, 50)) == 0; i++) { }
-          if (n > 0) {
-            pty.Write(r.Append(Board.Crc(r)).ToArray());
-          }
-        }
-      }, TaskCreationOptions.LongRunning);
+      // Табло отклоняет удаление старой таблицы; точка, посланная после этого, осталась бы без ответа.
+      byte[] rejected = { 0x24, 0x0C, 1 };
+      Task answer = AnswerFirstPacket(pty, rejected.Append(Board.Crc(rejected)).ToArray());
       using SerialPort port = new SerialPort(pty.Path);
       using Tablo tablo = new Tablo(port);
       port.Open();
       Assert.Equal(OperationResult.Error, tablo.WriteTarTable(4, new TarTable { new Tarpoint(10, 1) }));
       answer.Wait();
+    }
+
+    /// <summary>
+    /// В своём потоке ждёт первый пакет программы (до 2 с) и отвечает на него reply; пустой reply — без ответа
+    /// </summary>
+    static Task AnswerFirstPacket(PseudoTerminal pty, byte[] reply) {
+      // Свой поток, а не пул: занятый пул задержал бы ответ дольше ожидания Tablo.
+      return Task.Factory.StartNew(() => {
+        byte[] buf = new byte[64];
+        for (int i = 0; i < 40 && pty.Read(buf, 50) == 0; i++) { }
+        if (reply.Length > 0) {
+          pty.Write(reply);
+        }
+      }, TaskCreationOptions.LongRunning);
     }
 
     [Theory]
